@@ -1,0 +1,229 @@
+using NAudio.Wave;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace MP3ADPCM2WAV
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            List<string> strings = new List<string>();
+
+            string inputFile = "example.mp3";
+            string outputFile = "example_c.wav";
+            int errorFlag = 0;
+            int tempFlag = 0;
+
+            if (args.Length == 0)
+            {
+                using (var reader = new Mp3FileReader(inputFile))
+                {
+                    strings.Add(" Input :");
+                    strings.Add("        File :       " + inputFile);
+                    strings.Add($"        Channels :   {reader.WaveFormat.Channels}");
+                    strings.Add($"        SampleRate : {reader.WaveFormat.SampleRate}");
+                    strings.Add($"        DataWidth :  {reader.WaveFormat.BitsPerSample} bits");
+                    strings.Add(" Output :");
+                    strings.Add("        File :       " + outputFile);
+                    strings.Add($"        Channels :   {1}");
+                    strings.Add($"        SampleRate : {reader.WaveFormat.SampleRate}");
+                    strings.Add($"        DataWidth :  {reader.WaveFormat.BitsPerSample} bits");
+
+                    if (reader.WaveFormat.Channels == 2) // 立体声则合并成单声道输出
+                    {
+                        var reader1 = new StereoToMonoProvider16(reader);
+                        reader1.LeftVolume = 0f;
+                        reader1.RightVolume = 1f;
+                        WaveFileWriter.CreateWaveFile(outputFile, reader1); // 单声道输出
+                    }
+                    else
+                    {
+                        WaveFileWriter.CreateWaveFile(outputFile, reader);  // 单声道输出
+                    }
+
+                }
+
+            }
+            else // 命令行
+            {
+                if (!File.Exists(args[0])) // 命令行文件不存在
+                {
+                    strings.Add(" Input file not exist.");
+                    strings.Add(" Press any key to continue.");
+                    errorFlag = 1;
+                }
+                else
+                {
+                    string ss1 = ".mp3";
+                    string ss2 = ".wav";
+                    string ss3 = ".pcm";
+                    string ss4 = "_c.wav";
+
+                    inputFile = args[0];
+
+                    if (args[0].EndsWith(ss1, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        outputFile = inputFile.Substring(0, inputFile.Length - ss1.Length) + ss4;
+                    }
+                    else if (args[0].EndsWith(ss2, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        outputFile = inputFile.Substring(0, inputFile.Length - ss2.Length) + ss4;
+                    }
+                    else if (args[0].EndsWith(ss3, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        outputFile = inputFile.Substring(0, inputFile.Length - ss3.Length) + ss4;
+                    }
+                    else // 命令行文件名后缀错误
+                    {
+                        strings.Add(" No support input file format.");
+                        strings.Add(" Press any key to continue.");
+                        errorFlag = 1;
+                    }
+
+                    if (errorFlag == 0)
+                    {
+                        using (var reader = new MediaFoundationReader(inputFile))
+                        {
+
+                            strings.Add(" Input :");
+                            strings.Add("        File :       " + inputFile);
+                            strings.Add($"        Channels :   {reader.WaveFormat.Channels}");
+                            strings.Add($"        SampleRate : {reader.WaveFormat.SampleRate}");
+                            strings.Add($"        DataWidth :  {reader.WaveFormat.BitsPerSample} bits");
+
+                            if (reader.WaveFormat.Channels > 2) // 超过2个通道则出错
+                            {
+                                strings.Add($" No support {reader.WaveFormat.Channels} Channels");
+                                strings.Add(" Press any key to continue.");
+                                errorFlag = 1;
+                            }
+                            else
+                            {
+                                WaveStream projectStream;
+
+                                int outputSampleRate;
+                                int outputChannels;
+
+                                if (reader.WaveFormat.BitsPerSample == 24) // 转换数据格式从24bit到16bit
+                                {
+                                    var reader1 = new NAudio.Wave.SampleProviders.Pcm24BitToSampleProvider(reader);
+                                    var reader2 = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(reader1, reader.WaveFormat.SampleRate);    // 转抽样率
+                                    WaveFileWriter.CreateWaveFile16("temp.wav", reader2);
+                                    tempFlag = 1;
+                                }
+                                else if (reader.WaveFormat.BitsPerSample == 32) // 转换数据格式从32bit到16bit
+                                {
+                                    var reader1 = new NAudio.Wave.SampleProviders.Pcm32BitToSampleProvider(reader);
+                                    var reader2 = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(reader1, reader.WaveFormat.SampleRate);
+                                    WaveFileWriter.CreateWaveFile16("temp.wav", reader2);    // 转抽样率
+                                    tempFlag = 1;
+                                }
+
+                                if (tempFlag == 1)
+                                {
+                                    projectStream = new MediaFoundationReader("temp.wav");
+                                }
+                                else
+                                {
+                                    projectStream = reader;
+                                }
+
+                                outputSampleRate = projectStream.WaveFormat.SampleRate;
+                                outputChannels = projectStream.WaveFormat.Channels;
+
+                                if (args.Length > 1)
+                                    outputChannels = Convert.ToInt32(args[1]);
+                                if (outputChannels > 2)
+                                    outputChannels = 2;
+
+                                if (args.Length > 2)
+                                    outputSampleRate = Convert.ToInt32(args[2]);
+                                if (outputSampleRate < 6000)
+                                    outputSampleRate = 6000;
+                                else if (outputSampleRate > 44100)
+                                    outputSampleRate = 44100;
+
+                                strings.Add(" Output :");
+                                strings.Add("        File :       " + outputFile);
+                                strings.Add($"        Channels :   {outputChannels}");
+                                strings.Add($"        SampleRate : {outputSampleRate}");
+                                strings.Add($"        DataWidth :  {16} bits");
+
+                                if (projectStream.WaveFormat.BitsPerSample != 16 || outputSampleRate != projectStream.WaveFormat.SampleRate || projectStream.WaveFormat.Channels != outputChannels)
+                                {
+                                    if (projectStream.WaveFormat.Channels >= 2) // 输入是立体声
+                                    {
+                                        WaveFormat outputFormat1 = new WaveFormat(outputSampleRate, 16, 2);
+
+                                        using (WaveFormatConversionStream str1 = new WaveFormatConversionStream(outputFormat1, projectStream))
+                                        {
+                                            if (outputChannels == 1) // 立体|单声
+                                            {
+                                                var reader1 = new StereoToMonoProvider16(str1);
+                                                reader1.LeftVolume = 0f;
+                                                reader1.RightVolume = 1f;
+                                                WaveFileWriter.CreateWaveFile(outputFile, reader1); // 单声道输出
+                                            }
+                                            else   // 立体声
+                                            {
+                                                WaveFileWriter.CreateWaveFile(outputFile, str1);
+                                            }
+                                        }
+                                    }
+                                    else // 输入是单声道
+                                    {
+                                        WaveFormat outputFormat = new WaveFormat(outputSampleRate, 16, 1);
+
+                                        using (WaveFormatConversionStream str = new WaveFormatConversionStream(outputFormat, projectStream))
+                                        {
+                                            if (outputChannels == 2) // 单声|立体
+                                            {
+                                                var reader1 = new MonoToStereoProvider16(str);
+                                                reader1.LeftVolume = 1f;
+                                                reader1.RightVolume = 1f;
+                                                WaveFileWriter.CreateWaveFile(outputFile, reader1); // 立体声输出
+                                            }
+                                            else   // 单声道
+                                            {
+                                                WaveFileWriter.CreateWaveFile(outputFile, str);
+                                            }
+                                        }
+                                    }
+
+
+                                }
+                                else
+                                {
+                                    WaveFileWriter.CreateWaveFile(outputFile, projectStream);
+                                }
+
+                            }
+                        }
+                    }
+                }
+            }
+
+
+            var file = new StreamWriter("Console.txt", false);
+            foreach (string sstr in strings)
+            {
+                file.Write(sstr);
+                file.Write("\r\n");
+            }
+            file.Close();
+
+            foreach (string sstr in strings)
+            {
+                Console.WriteLine(sstr);
+            }
+            if (errorFlag == 1)
+            {
+                Console.ReadKey();
+            }
+
+
+        }
+    }
+}
