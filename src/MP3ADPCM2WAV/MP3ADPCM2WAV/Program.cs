@@ -56,24 +56,24 @@ namespace MP3ADPCM2WAV
                 }
                 else
                 {
-                    string ss1 = ".mp3";
-                    string ss2 = ".wav";
-                    string ss3 = ".pcm";
-                    string ss4 = "_c.wav";
+                    string mp3Extension = ".mp3";
+                    string wavExtension = ".wav";
+                    string pcmExtension = ".pcm";
+                    string outputSuffix = "_c.wav";
 
                     inputFile = args[0];
 
-                    if (args[0].EndsWith(ss1, StringComparison.CurrentCultureIgnoreCase))
+                    if (args[0].EndsWith(mp3Extension, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        outputFile = inputFile.Substring(0, inputFile.Length - ss1.Length) + ss4;
+                        outputFile = inputFile.Substring(0, inputFile.Length - mp3Extension.Length) + outputSuffix;
                     }
-                    else if (args[0].EndsWith(ss2, StringComparison.CurrentCultureIgnoreCase))
+                    else if (args[0].EndsWith(wavExtension, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        outputFile = inputFile.Substring(0, inputFile.Length - ss2.Length) + ss4;
+                        outputFile = inputFile.Substring(0, inputFile.Length - wavExtension.Length) + outputSuffix;
                     }
-                    else if (args[0].EndsWith(ss3, StringComparison.CurrentCultureIgnoreCase))
+                    else if (args[0].EndsWith(pcmExtension, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        outputFile = inputFile.Substring(0, inputFile.Length - ss3.Length) + ss4;
+                        outputFile = inputFile.Substring(0, inputFile.Length - pcmExtension.Length) + outputSuffix;
                     }
                     else // 命令行文件名后缀错误
                     {
