@@ -33,10 +33,10 @@ namespace MP3ADPCM2WAV
 
                     if (reader.WaveFormat.Channels == 2) // 立体声则合并成单声道输出
                     {
-                        var reader1 = new StereoToMonoProvider16(reader);
-                        reader1.LeftVolume = 0f;
-                        reader1.RightVolume = 1f;
-                        WaveFileWriter.CreateWaveFile(outputFile, reader1); // 单声道输出
+                        var monoProvider = new StereoToMonoProvider16(reader);
+                        monoProvider.LeftVolume = 0f;
+                        monoProvider.RightVolume = 1f;
+                        WaveFileWriter.CreateWaveFile(outputFile, monoProvider); // 单声道输出
                     }
                     else
                     {
@@ -108,16 +108,16 @@ namespace MP3ADPCM2WAV
 
                                 if (reader.WaveFormat.BitsPerSample == 24) // 转换数据格式从24bit到16bit
                                 {
-                                    var reader1 = new NAudio.Wave.SampleProviders.Pcm24BitToSampleProvider(reader);
-                                    var reader2 = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(reader1, reader.WaveFormat.SampleRate);    // 转抽样率
-                                    WaveFileWriter.CreateWaveFile16("temp.wav", reader2);
+                                    var sampleProvider = new NAudio.Wave.SampleProviders.Pcm24BitToSampleProvider(reader);
+                                    var resampler = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(sampleProvider, reader.WaveFormat.SampleRate);    // 转抽样率
+                                    WaveFileWriter.CreateWaveFile16("temp.wav", resampler);
                                     tempFlag = 1;
                                 }
                                 else if (reader.WaveFormat.BitsPerSample == 32) // 转换数据格式从32bit到16bit
                                 {
-                                    var reader1 = new NAudio.Wave.SampleProviders.Pcm32BitToSampleProvider(reader);
-                                    var reader2 = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(reader1, reader.WaveFormat.SampleRate);
-                                    WaveFileWriter.CreateWaveFile16("temp.wav", reader2);    // 转抽样率
+                                    var sampleProvider = new NAudio.Wave.SampleProviders.Pcm32BitToSampleProvider(reader);
+                                    var resampler = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(sampleProvider, reader.WaveFormat.SampleRate);
+                                    WaveFileWriter.CreateWaveFile16("temp.wav", resampler);    // 转抽样率
                                     tempFlag = 1;
                                 }
 
@@ -155,20 +155,20 @@ namespace MP3ADPCM2WAV
                                 {
                                     if (projectStream.WaveFormat.Channels >= 2) // 输入是立体声
                                     {
-                                        WaveFormat outputFormat1 = new WaveFormat(outputSampleRate, 16, 2);
+                                        WaveFormat outputFormat = new WaveFormat(outputSampleRate, 16, 2);
 
-                                        using (WaveFormatConversionStream str1 = new WaveFormatConversionStream(outputFormat1, projectStream))
+                                        using (WaveFormatConversionStream conversionStream = new WaveFormatConversionStream(outputFormat, projectStream))
                                         {
                                             if (outputChannels == 1) // 立体|单声
                                             {
-                                                var reader1 = new StereoToMonoProvider16(str1);
-                                                reader1.LeftVolume = 0f;
-                                                reader1.RightVolume = 1f;
-                                                WaveFileWriter.CreateWaveFile(outputFile, reader1); // 单声道输出
+                                                var monoProvider = new StereoToMonoProvider16(conversionStream);
+                                                monoProvider.LeftVolume = 0f;
+                                                monoProvider.RightVolume = 1f;
+                                                WaveFileWriter.CreateWaveFile(outputFile, monoProvider); // 单声道输出
                                             }
                                             else   // 立体声
                                             {
-                                                WaveFileWriter.CreateWaveFile(outputFile, str1);
+                                                WaveFileWriter.CreateWaveFile(outputFile, conversionStream);
                                             }
                                         }
                                     }
@@ -176,18 +176,18 @@ namespace MP3ADPCM2WAV
                                     {
                                         WaveFormat outputFormat = new WaveFormat(outputSampleRate, 16, 1);
 
-                                        using (WaveFormatConversionStream str = new WaveFormatConversionStream(outputFormat, projectStream))
+                                        using (WaveFormatConversionStream conversionStream = new WaveFormatConversionStream(outputFormat, projectStream))
                                         {
                                             if (outputChannels == 2) // 单声|立体
                                             {
-                                                var reader1 = new MonoToStereoProvider16(str);
-                                                reader1.LeftVolume = 1f;
-                                                reader1.RightVolume = 1f;
-                                                WaveFileWriter.CreateWaveFile(outputFile, reader1); // 立体声输出
+                                                var stereoProvider = new MonoToStereoProvider16(conversionStream);
+                                                stereoProvider.LeftVolume = 1f;
+                                                stereoProvider.RightVolume = 1f;
+                                                WaveFileWriter.CreateWaveFile(outputFile, stereoProvider); // 立体声输出
                                             }
                                             else   // 单声道
                                             {
-                                                WaveFileWriter.CreateWaveFile(outputFile, str);
+                                                WaveFileWriter.CreateWaveFile(outputFile, conversionStream);
                                             }
                                         }
                                     }
