@@ -101,7 +101,7 @@ namespace MP3ADPCM2WAV
                             }
                             else
                             {
-                                WaveStream projectStream;
+                                WaveStream sourceStream;
 
                                 int outputSampleRate;
                                 int outputChannels;
@@ -123,15 +123,15 @@ namespace MP3ADPCM2WAV
 
                                 if (tempFlag == 1)
                                 {
-                                    projectStream = new MediaFoundationReader("temp.wav");
+                                    sourceStream = new MediaFoundationReader("temp.wav");
                                 }
                                 else
                                 {
-                                    projectStream = reader;
+                                    sourceStream = reader;
                                 }
 
-                                outputSampleRate = projectStream.WaveFormat.SampleRate;
-                                outputChannels = projectStream.WaveFormat.Channels;
+                                outputSampleRate = sourceStream.WaveFormat.SampleRate;
+                                outputChannels = sourceStream.WaveFormat.Channels;
 
                                 if (args.Length > 1)
                                     outputChannels = Convert.ToInt32(args[1]);
@@ -151,13 +151,13 @@ namespace MP3ADPCM2WAV
                                 strings.Add($"        SampleRate : {outputSampleRate}");
                                 strings.Add($"        DataWidth :  {16} bits");
 
-                                if (projectStream.WaveFormat.BitsPerSample != 16 || outputSampleRate != projectStream.WaveFormat.SampleRate || projectStream.WaveFormat.Channels != outputChannels)
+                                if (sourceStream.WaveFormat.BitsPerSample != 16 || outputSampleRate != sourceStream.WaveFormat.SampleRate || sourceStream.WaveFormat.Channels != outputChannels)
                                 {
-                                    if (projectStream.WaveFormat.Channels >= 2) // 输入是立体声
+                                    if (sourceStream.WaveFormat.Channels >= 2) // 输入是立体声
                                     {
                                         WaveFormat outputFormat = new WaveFormat(outputSampleRate, 16, 2);
 
-                                        using (WaveFormatConversionStream conversionStream = new WaveFormatConversionStream(outputFormat, projectStream))
+                                        using (WaveFormatConversionStream conversionStream = new WaveFormatConversionStream(outputFormat, sourceStream))
                                         {
                                             if (outputChannels == 1) // 立体|单声
                                             {
@@ -176,7 +176,7 @@ namespace MP3ADPCM2WAV
                                     {
                                         WaveFormat outputFormat = new WaveFormat(outputSampleRate, 16, 1);
 
-                                        using (WaveFormatConversionStream conversionStream = new WaveFormatConversionStream(outputFormat, projectStream))
+                                        using (WaveFormatConversionStream conversionStream = new WaveFormatConversionStream(outputFormat, sourceStream))
                                         {
                                             if (outputChannels == 2) // 单声|立体
                                             {
@@ -196,7 +196,7 @@ namespace MP3ADPCM2WAV
                                 }
                                 else
                                 {
-                                    WaveFileWriter.CreateWaveFile(outputFile, projectStream);
+                                    WaveFileWriter.CreateWaveFile(outputFile, sourceStream);
                                 }
 
                             }
@@ -207,16 +207,16 @@ namespace MP3ADPCM2WAV
 
 
             var file = new StreamWriter("Console.txt", false);
-            foreach (string sstr in strings)
+            foreach (string line in strings)
             {
-                file.Write(sstr);
+                file.Write(line);
                 file.Write("\r\n");
             }
             file.Close();
 
-            foreach (string sstr in strings)
+            foreach (string line in strings)
             {
-                Console.WriteLine(sstr);
+                Console.WriteLine(line);
             }
             if (errorFlag == 1)
             {
